@@ -14,7 +14,7 @@ using System.Web.Script.Serialization;
 
 namespace DorsaVan {
     internal sealed class UpdaterEngine {
-        internal const string ManifestUrl = "https://updates.example/game-updates/current.json";
+        internal const string ManifestUrl = HttpsTransport.UpdateOrigin + "current.json";
         private const string ReleaseMarker = "pellaza-version.txt";
         private const string ReleasePattern = @"\A[0-9]{8}T[0-9]{12}Z\z";
         private static readonly string[] anchors = new[] { "Metin2.exe", "pack/root.pck", "pack/ETC.pck", "pack/uiscript.pck" };
@@ -246,7 +246,7 @@ namespace DorsaVan {
                 }
                 if (length >= file.Size) File.Delete(downloaded);
             }
-            var source = new Uri("https://updates.example/game-updates/blobs/" + file.Sha256);
+            var source = new Uri(HttpsTransport.UpdateOrigin + "blobs/" + file.Sha256);
             var cancellable = transport as ICancellableTransport;
             long startOffset = cancellable == null ? 0 : -1;
             var report = new Action<long, long>((received, length) => {

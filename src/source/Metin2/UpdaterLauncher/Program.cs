@@ -164,7 +164,7 @@ namespace DorsaVan
 
     internal sealed class SelfUpdater
     {
-        internal const string Exe = "Actualizar-Pellaza.exe", EventPrefix = @"Local\PellazaLauncherReady-", DescriptorUrl = "https://updates.example/launcher-updates/launcher.json", VersionPattern = @"\A[0-9]{8}T[0-9]{12}Z\z";
+        internal const string Exe = "Actualizar-Pellaza.exe", EventPrefix = @"Local\PellazaLauncherReady-", DescriptorUrl = HttpsTransport.UpdateOrigin + "launcher.json", VersionPattern = @"\A[0-9]{8}T[0-9]{12}Z\z";
         internal const int DescriptorLimit = 8192;
         internal sealed class Descriptor { internal string Version, Sha256, Envelope; internal long Size; }
 
@@ -279,7 +279,7 @@ namespace DorsaVan
                 string temporary = Path.Combine(directory, Guid.NewGuid().ToString("N") + ".download");
                 try
                 {
-                    Download(new Uri("https://updates.example/launcher-updates/blobs/" + version.Sha256), temporary, version.Size, cancellation);
+                    Download(new Uri(HttpsTransport.UpdateOrigin + "blobs/" + version.Sha256), temporary, version.Size, cancellation);
                     if (!Matches(temporary, version)) throw new InvalidDataException("La descarga del actualizador está dañada.");
                     UpdaterEngine.CheckAncestors(executable);
                     if (File.Exists(executable)) File.Replace(temporary, executable, null, true);
