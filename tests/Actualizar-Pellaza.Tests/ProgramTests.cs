@@ -1,5 +1,8 @@
+using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Web.Script.Serialization;
 using Xunit;
 
 namespace DorsaVan.Tests {
@@ -24,6 +27,34 @@ public class ProgramTests {
 		(code, json) = Run("--self-test --check");
 		Assert.Equal(1, code);
 		Assert.Contains("\"ok\":false", json);
+	}
+	[Fact]
+	public void VerifyOnlyListsChangesAndRefusesAnAlteredManifest() {
+		using(Client client = new Client()) {
+			string manifest = Path.Combine(client.Release, "current.json");
+			File.WriteAllText(manifest, client.Manifest);
+			var (code, json) = Run("--verify-only --manifest " + manifest + " --root " + client.Root);
+			Assert.Equal(0, code);
+			Assert.Contains("\"changes\":[\"pack/locale.pck\",\"pack/new.pck\",\"pellaza-version.txt\"]", json);
+			Dictionary<string, string> envelope = new JavaScriptSerializer().Deserialize<Dictionary<string, string>>(client.Manifest);
+			byte[] payload = Convert.FromBase64String(envelope["payload"]);
+			payload[payload.Length - 2] ^= 1;
+			envelope["payload"] = Convert.ToBase64String(payload);
+			File.WriteAllText(manifest, new JavaScriptSerializer().Serialize(envelope));
+			(code, json) = Run("--verify-only --manifest " + manifest + " --root " + client.Root);
+			Assert.Equal(1, code);
+			Assert.Contains("\"ok\":false", json);
+			Assert.Contains("La firma de la actualización no es válida. No se cambió ningún archivo.", new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(json)["error"] as string);
+		}
+	}
+	[Fact]
+	public void CheckFetchesTheLocalManifest() {
+		using(Client client = new Client()) {
+			var (code, json) = Run("--check --root " + client.Root);
+			Assert.Equal(0, code);
+			Assert.Contains("\"changes\":[\"pack/locale.pck\",\"pack/new.pck\",\"pellaza-version.txt\"]", json);
+			Assert.Contains("\"signedWithHttps\":false", json);
+		}
 	}
 }
 }
