@@ -1,9 +1,6 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 using System.Threading;
-using Pellaza.StandIns;
 using Xunit;
 
 namespace DorsaVan.Tests {
