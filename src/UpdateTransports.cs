@@ -40,12 +40,12 @@ internal sealed class HttpsTransport : ICancellableTransport, ITransport {
 		ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
 		bool blob = expectedSize >= 0 && uri.AbsolutePath.StartsWith("/pellaza-updates/blobs/", StringComparison.Ordinal);
 		long existing = blob && File.Exists(destination) ? new FileInfo(destination).Length : 0;
-		bool manifest = uri.AbsolutePath == "/pellaza-updates/launcher.json";
+		bool descriptor = uri.AbsolutePath == "/pellaza-updates/launcher.json";
 		HttpWebRequest request = (HttpWebRequest)WebRequest.Create(uri);
 		request.AllowAutoRedirect = false;
 		request.AutomaticDecompression = DecompressionMethods.None;
-		request.Timeout = manifest ? 7000 : 30000;
-		request.ReadWriteTimeout = manifest ? 7000 : 60000;
+		request.Timeout = descriptor ? 7000 : 30000;
+		request.ReadWriteTimeout = descriptor ? 7000 : 60000;
 		request.UserAgent = "Metin2Pellaza-Updater/2";
 		if (existing > 0 && existing < expectedSize) request.AddRange(existing);
 		cancellation.ThrowIfCancellationRequested();
@@ -55,7 +55,7 @@ internal sealed class HttpsTransport : ICancellableTransport, ITransport {
 			string contentRange = string.Format(CultureInfo.InvariantCulture, "bytes {0}-{1}/{2}", existing, expectedSize - 1, expectedSize);
 			if ((!resume && response.StatusCode != HttpStatusCode.OK) || (resume && response.Headers["Content-Range"] != contentRange) || (expectedSize >= 0 && response.ContentLength >= 0 && response.ContentLength != expectedSize - (resume ? existing : 0)))
 				throw new InvalidDataException("El servidor devolvió un archivo inesperado.");
-			long maxSize = expectedSize >= 0 ? expectedSize : manifest ? 8192 : 2097152;
+			long maxSize = expectedSize >= 0 ? expectedSize : descriptor ? SelfUpdater.DescriptorLimit : 2097152;
 			FileMode fileMode = resume ? FileMode.Open : blob ? FileMode.Create : FileMode.CreateNew;
 			using(Stream input = response.GetResponseStream())
 			using(FileStream output = new FileStream(destination, fileMode, FileAccess.Write, FileShare.None, 65536, FileOptions.WriteThrough)) {
@@ -116,13 +116,13 @@ internal sealed class LocalUpdateTransport : ICancellableTransport, ITransport {
 			throw new InvalidDataException("La dirección de actualización local no está permitida.");
 		string relative = uri.AbsolutePath.Substring("/pellaza-updates/".Length);
 		bool blob = Regex.IsMatch(relative, @"\Ablobs/[a-f0-9]{64}\z");
-		bool manifest = relative == "launcher.json";
-		if ((blob ? expectedSize < 0 : (!manifest && relative != "current.json")) || (!blob && expectedSize != -1))
+		bool descriptor = relative == "launcher.json";
+		if ((blob ? expectedSize < 0 : (!descriptor && relative != "current.json")) || (!blob && expectedSize != -1))
 			throw new InvalidDataException("El archivo no pertenece a la actualización local.");
 		string origin = Path.Combine(source, relative.Replace('/', Path.DirectorySeparatorChar));
 		UpdaterEngine.CheckAncestors(origin);
 		if (!File.Exists(origin)) throw new FileNotFoundException("Falta un archivo en la copia de actualización local.");
-		long maxSize = blob ? expectedSize : manifest ? 8192 : 2097152;
+		long maxSize = blob ? expectedSize : descriptor ? SelfUpdater.DescriptorLimit : 2097152;
 		using(FileStream input = new FileStream(origin, FileMode.Open, FileAccess.Read, FileShare.Read)) {
 			if (input.Length > maxSize || (blob && input.Length != expectedSize)) throw new InvalidDataException("La actualización local no coincide con el tamaño esperado.");
 			cancellation.ThrowIfCancellationRequested();
