@@ -306,7 +306,7 @@ namespace DorsaVan {
                     for (int i = 0; i < plan.Changes.Count; i++) {
                         var file = plan.Changes[i]; var staged = WorkFile("stage", i); var previous = transferredFiles; long fileTransfer = 0; long lastReport = clock.ElapsedMilliseconds;
                         try { cancellation.ThrowIfCancellationRequested(); FetchBlob(file, staged, (received, networkBytes) => { fileTransfer = networkBytes; var now = clock.ElapsedMilliseconds; if (now - lastReport < 150 && received < file.Size) return; lastReport = now; DownloadProgress(progress, clock, file.Path, previous + received, downloadTotal, transferredBytes + networkBytes); }, cancellation); }
-                        catch (Exception ex) { ex.Data[("PellazaFile")] = file.Path; throw; }
+                        catch (Exception ex) { ex.Data["PellazaFile"] = file.Path; throw; }
                         transferredBytes += fileTransfer; transferredFiles += file.Size;
                         checkpoint("stage:" + i);
                     }

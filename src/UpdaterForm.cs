@@ -204,7 +204,7 @@ internal sealed class UpdaterForm : Form {
     string description="Vuelve a intentarlo. Puedes ver el detalle en Opciones.";
     int code=error.HResult&0xffff;
     if(category=="NETWORK"||category=="TIMEOUT") description="Comprueba tu conexión y pulsa Reintentar.";
-    else if(error is System.IO.IOException&&(code==39||code==112))
+    else if(error is IOException&&(code==39||code==112))
       description="Libera espacio en el disco del juego y pulsa Reintentar.";
     else if(category=="ACCESS") description="Comprueba que puedas guardar archivos en la carpeta del juego.";
     else if(error.Message.StartsWith("Cierra Metin2",StringComparison.Ordinal)||code==32)
