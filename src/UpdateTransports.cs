@@ -100,7 +100,7 @@ internal sealed class InstallationLayout {
 		if (File.Exists(nested)) throw new InvalidDataException("La carpeta interna de Pellaza no es válida.");
 		return new InstallationLayout(full, Directory.Exists(nested) ? nested : full);
 	}
-	internal ITransport CreateTransport() { return File.Exists(Path.Combine(GameRoot, "config", "pellaza-local-dev.flag")) ? new LocalUpdateTransport(Path.Combine(InstallationRoot, "pellaza-updates")) : (ITransport)new HttpsTransport(); }
+	internal ITransport CreateTransport() { return File.Exists(Path.Combine(GameRoot, "config", "pellaza-local-dev.flag")) ? new LocalUpdateTransport(Path.Combine(InstallationRoot, "pellaza-updates")) : new HttpsTransport(); }
 }
 internal sealed class LocalUpdateTransport : ICancellableTransport, ITransport {
 	private readonly string source;
